@@ -1,7 +1,6 @@
 // Stand-in for the host game's own types (a plain stand-in, not the game): each game method does one
 // plain visible thing of its name. The private members keep the names the plug-in reaches by string.
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 using Photon.Pun;
 using UnityEngine;
 
