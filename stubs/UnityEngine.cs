@@ -154,7 +154,6 @@ namespace UnityEngine
 
         internal SN.Vector3 N => new(x, y, z);
         internal static Vector3 From(SN.Vector3 v) => new(v.X, v.Y, v.Z);
-        public override string ToString() => $"({x:0.00}, {y:0.00}, {z:0.00})";
     }
 
     // Unity's quaternion maths is System.Numerics' with Unity's axes: +X pitches the nose down.
