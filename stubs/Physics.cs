@@ -47,10 +47,11 @@ namespace UnityEngine
             _moveRotation = null;
 
             // The body's own boxes are put on top of a static solid box they sink into from above.
-            foreach (var own in Object.FindObjectsOfType<Collider>())
+            var colliders = Object.FindObjectsOfType<Collider>();
+            foreach (var own in colliders)
             {
                 if (own.attachedRigidbody != this) continue;
-                foreach (var other in Object.FindObjectsOfType<Collider>())
+                foreach (var other in colliders)
                 {
                     if (other.isTrigger || other.attachedRigidbody != null) continue;
                     Bounds a = own.bounds, b = other.bounds;
