@@ -22,6 +22,16 @@ public class BoostTests
                 World.Field<int>(vehicle, "driftBoostLevel").Value);
     }
 
+    // The game's boosting, untouched.
+    private static void AssertBoosts(ItemVehicle vehicle)
+    {
+        var (hyper, ramp, drifting, driftBoost) = Boosting(vehicle);
+        Assert.True(hyper > 0.4f);
+        Assert.Equal(3f, ramp, 3);
+        Assert.True(drifting);
+        Assert.Equal(1, driftBoost);
+    }
+
     [Fact]
     public void A_driven_Hauler_boosts_only_while_the_driver_holds_Sprint()
     {
@@ -30,11 +40,7 @@ public class BoostTests
         Assert.Equal((0f, 0f, false, 0), Boosting(hauler));
 
         World.Hold(InputKey.Sprint);
-        var (hyper, ramp, drifting, driftBoost) = Boosting(hauler);
-        Assert.True(hyper > 0.4f);
-        Assert.Equal(3f, ramp, 3);
-        Assert.True(drifting);
-        Assert.Equal(1, driftBoost);
+        AssertBoosts(hauler);
     }
 
     [Fact]
@@ -78,10 +84,6 @@ public class BoostTests
         }
         if (what == "the avatar sprinting") World.Field<bool>(PlayerAvatar.instance, "isSprinting").Value = true;
 
-        var (hyper, ramp, drifting, driftBoost) = Boosting(vehicle);
-        Assert.True(hyper > 0.4f);
-        Assert.Equal(3f, ramp, 3);
-        Assert.True(drifting);
-        Assert.Equal(1, driftBoost);
+        AssertBoosts(vehicle);
     }
 }
