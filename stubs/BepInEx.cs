@@ -107,10 +107,7 @@ namespace BepInEx.Configuration
             for (int i = 0; i < _lines.Count; i++)
             {
                 string line = _lines[i].Trim();
-                if (line.StartsWith('[') && line.EndsWith(']'))
-                {
-                    current = line[1..^1];
-                }
+                if (line.StartsWith('[') && line.EndsWith(']')) current = line[1..^1];
                 if (current != section) continue;
                 end = i + 1;
                 int eq = line.IndexOf('=');
