@@ -15,7 +15,7 @@ using ExitGames.Client.Photon;
 using HarmonyLib;
 using UnityEngine;
 
-namespace HoverHauler
+namespace HoverHauler.V1_0_0
 {
     /// <summary>
     /// The hover. The host keeps a hovering vehicle at a chosen height above the floor it probes. It reports

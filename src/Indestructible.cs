@@ -10,7 +10,7 @@ using System.Collections.Generic;
 using HarmonyLib;
 using UnityEngine;
 
-namespace HoverHauler
+namespace HoverHauler.V1_0_0
 {
     /// <summary>
     /// The Hauler and the Scout never lose battery bars. Enemy hit durability loss is skipped outright. After

@@ -12,7 +12,7 @@ using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
 
-namespace HoverHauler
+namespace HoverHauler.V1_0_0
 {
     [BepInPlugin(GUID, "Hover Hauler", "1.0.0")]
     public class Plugin : BaseUnityPlugin

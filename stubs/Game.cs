@@ -50,7 +50,8 @@ public class HurtCollider : MonoBehaviour
 
 public class ItemVehicle : MonoBehaviour
 {
-    public enum State { Parked, Drivable }
+    // Enabled is the name the 1.0.0 Hover compares with for the same drivable state.
+    public enum State { Parked, Drivable, Enabled = Drivable }
 
     public class VehicleSeat
     {
