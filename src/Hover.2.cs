@@ -307,14 +307,16 @@ namespace HoverHauler
 
             // The body's resting height above the floor, or a default until
             // it has been measured.
-            float factoryHeight = state.RestOffset > 0f ? state.RestOffset : StepDown;
+            float restOffset = state.RestOffset > 0f ? state.RestOffset : StepDown;
 
             float floorY;
             bool probedFloor = Probe(vehicle, pos, out floorY);
+            // A floor that simply drops away is not bottomless. Only a pit or no floor at all
+            // holds the body up.
+            bool bottomless = PitBelow(vehicle, pos, probedFloor, floorY);
             // No floor found at all also counts as a pit, so probedGround is false whenever
             // probedFloor is false.
-            bool pitAhead = PitBelow(vehicle, pos, probedFloor, floorY);
-            bool probedGround = probedFloor && !pitAhead;
+            bool probedGround = probedFloor && !bottomless;
 
             // A floor that drops away by more than a step, or a death pit, is
             // not followed at once: the car keeps the old floor. Crouching at
@@ -402,11 +404,11 @@ namespace HoverHauler
 
                 // For example, floor 0, rest 0.6 and height 0.5 give a target 1.1 m above the
                 // floor reference.
-                float hover = state.FloorY + factoryHeight + state.Height;
+                float hover = state.FloorY + restOffset + state.Height;
                 // The target follows the ground *ahead* while it climbs, so a
                 // step is carried over rather than hauled up under the vehicle.
                 if (frontFloor > state.FloorY)
-                    hover = Mathf.Max(hover, frontFloor + factoryHeight + state.Height);
+                    hover = Mathf.Max(hover, frontFloor + restOffset + state.Height);
                 // The pitched body needs more room under it as the pitch grows.
                 if (state.Pitch != 0f)
                     hover += ClimbLift * Mathf.Sin(Mathf.Abs(state.Pitch) * Mathf.Deg2Rad);
@@ -415,7 +417,7 @@ namespace HoverHauler
                 RaycastHit ceiling;
                 // The ray reaches 4 m above the body's own hover span. The result can put the
                 // target below the floor's hover height, because a ceiling takes priority.
-                if (Physics.Raycast(pos, Vector3.up, out ceiling, state.Height + factoryHeight + 4f, FloorMask, QueryTriggerInteraction.Ignore)
+                if (Physics.Raycast(pos, Vector3.up, out ceiling, state.Height + restOffset + 4f, FloorMask, QueryTriggerInteraction.Ignore)
                     // Not the car's own colliders.
                     && !ceiling.collider.transform.IsChildOf(vehicle.transform))
                     hover = Mathf.Min(hover, ceiling.point.y - CeilingClearance);
@@ -427,7 +429,7 @@ namespace HoverHauler
                     _loggedHover = true;
                     Plugin.Log.LogInfo(string.Format(
                         "[Hover] {0} is hovering (resting height {1:0.00} m, hover height {2:0.00} m).",
-                        vehicle.name, factoryHeight, state.Height));
+                        vehicle.name, restOffset, state.Height));
                 }
                 state.Hovering = true;
                 state.WasDriving = true;
@@ -438,18 +440,14 @@ namespace HoverHauler
             state.Height = -1f;
 
             // Without a driver the body goes back to its resting pose.
-            float rest = state.FloorY + factoryHeight;
-
-            // A floor that simply drops away does not count here. Only a pit or no floor at all
-            // holds the body up.
-            bool bottomless = pitAhead;
+            float rest = state.FloorY + restOffset;
 
             if (state.WasDriving)
             {
                 state.WasDriving = false;
                 // One line per time it is let go: it says whether it settles to
                 // the ground or is held over a pit.
-                Plugin.Log.LogInfo(string.Format("[Hover] Driver got out {0:0.0} m up; ", pos.y - (probedFloor ? floorY : state.FloorY) - factoryHeight)
+                Plugin.Log.LogInfo(string.Format("[Hover] Driver got out {0:0.0} m up; ", pos.y - (probedFloor ? floorY : state.FloorY) - restOffset)
                     + (bottomless ? "over a death pit, so it stays floating at floor height."
                                   : "settling to the ground."));
             }
@@ -458,7 +456,7 @@ namespace HoverHauler
             if (keepFloor && !bottomless)
             {
                 state.FloorY = floorY;
-                rest = floorY + factoryHeight;
+                rest = floorY + restOffset;
             }
 
             // Over a pit it is held at the height over the last floor.
@@ -549,8 +547,7 @@ namespace HoverHauler
             {
                 // When the nose points nearly straight up or down, the body's up or down axis is
                 // used as the heading, whichever faces the way the nose came from.
-                Vector3 running = rot * (Vector3.up * -Mathf.Sign((rot * Vector3.forward).y));
-                forward = running;
+                forward = rot * (Vector3.up * -Mathf.Sign((rot * Vector3.forward).y));
                 forward.y = 0f;
             }
             // With no horizontal direction at all, the rotation is left as it is for this step.
@@ -649,11 +646,11 @@ namespace HoverHauler
             {
                 // Each look starts 1.2 m above the current floor, so a tread up to about 1.1 m
                 // higher is still seen from above.
-                Vector3 base0 = new Vector3(pos.x, floorY + StepUpAhead + 0.1f, pos.z)
+                Vector3 origin = new Vector3(pos.x, floorY + StepUpAhead + 0.1f, pos.z)
                     + travel * AheadDistances[d];
 
                 float topHere = float.MinValue;
-                foreach (RaycastHit step in Physics.SphereCastAll(base0, 0.15f, Vector3.down,
+                foreach (RaycastHit step in Physics.SphereCastAll(origin, 0.15f, Vector3.down,
                     StepUpAhead + 0.4f, FloorMask, QueryTriggerInteraction.Ignore))
                 {
                     if (step.distance <= 0f || step.collider == null) continue;
