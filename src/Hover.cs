@@ -228,7 +228,7 @@ namespace HoverHauler.V1_0_0
             int input = driving && Time.time - state.InputTime <= InputTimeout ? state.Input : 0;
             // The offset learnt by GroundCheckPatch once there is one, otherwise the StepDown
             // fallback.
-            float stepDown = state.RestOffset > 0f ? state.RestOffset : StepDown;
+            float restOffset = state.RestOffset > 0f ? state.RestOffset : StepDown;
 
             bool probed = Probe(vehicle, center, out float probeY);
             // A missing hit, or a probe more than StepDown below the known floor, is not taken at
@@ -269,10 +269,10 @@ namespace HoverHauler.V1_0_0
                 state.Height = Mathf.Clamp(state.Height + input * ClimbSpeed * dt, MinHeight, Mathf.Max(MinHeight, MaxHeight));
                 // Target for the centre of mass: a floor at 10, an offset of 0.6 and a height of
                 // 0.5 give 11.1.
-                float target = state.FloorY + stepDown + state.Height;
+                float target = state.FloorY + restOffset + state.Height;
 
                 // Never hold the body through a ceiling. Only geometry that is not the vehicle counts.
-                if (Physics.Raycast(center, Vector3.up, out RaycastHit up, state.Height + stepDown + 4f,
+                if (Physics.Raycast(center, Vector3.up, out RaycastHit up, state.Height + restOffset + 4f,
                                     FloorMask, QueryTriggerInteraction.Ignore)
                     && !up.collider.transform.IsChildOf(vehicle.transform))
                 {
@@ -286,7 +286,7 @@ namespace HoverHauler.V1_0_0
                 {
                     _loggedHover = true;
                     Plugin.Log.LogInfo(string.Format("[Hover] {0} is hovering (resting height {1:0.00} m, hover height {2:0.00} m).",
-                        vehicle.name, stepDown, state.Height));
+                        vehicle.name, restOffset, state.Height));
                 }
                 state.Hovering = true;
                 // Marks the ride, so the first step without a driver logs how the driver got out.
@@ -298,7 +298,7 @@ namespace HoverHauler.V1_0_0
             state.Height = -1f;
 
             // Resting height over the known floor, the point a parked vehicle settles to.
-            float anchor = state.FloorY + stepDown;
+            float anchor = state.FloorY + restOffset;
             // A vehicle over a hole is held at rest height instead of falling in.
             bool pit = !probed || probeY < state.FloorY - PitDepth;
 
@@ -307,7 +307,7 @@ namespace HoverHauler.V1_0_0
                 state.WasDriving = false;
                 // Height above rest when the driver left, measured from the probe when there is
                 // one.
-                float dropped = center.y - (probed ? probeY : state.FloorY) - stepDown;
+                float dropped = center.y - (probed ? probeY : state.FloorY) - restOffset;
                 Plugin.Log.LogInfo(string.Format("[Hover] Driver got out {0:0.0} m up; ", dropped)
                     + (pit ? "over a hole, so it stays floating at floor height." : "settling to the ground."));
             }
@@ -318,7 +318,7 @@ namespace HoverHauler.V1_0_0
             if (downhill && !pit)
             {
                 state.FloorY = probeY;
-                anchor = probeY + stepDown;
+                anchor = probeY + restOffset;
             }
 
             // The hole hold starts only at or below resting height; above it, the vehicle keeps
@@ -399,14 +399,14 @@ namespace HoverHauler.V1_0_0
         {
             PhysGrabObject grab = vehicle.GetComponent<PhysGrabObject>();
             if (!grab || grab.playerGrabbing == null) return false;
-            foreach (PhysGrabber g in grab.playerGrabbing)
+            foreach (PhysGrabber grabber in grab.playerGrabbing)
             {
-                if (!g || !g.playerAvatar) continue;
-                bool isDriver = false;
+                if (!grabber || !grabber.playerAvatar) continue;
+                bool seated = false;
                 if (vehicle.seats != null)
                     foreach (ItemVehicle.VehicleSeat seat in vehicle.seats)
-                        if (seat != null && seat.seatedPlayer == g.playerAvatar) { isDriver = true; break; }
-                if (!isDriver) return true;
+                        if (seat != null && seat.seatedPlayer == grabber.playerAvatar) { seated = true; break; }
+                if (!seated) return true;
             }
             return false;
         }
