@@ -121,7 +121,7 @@ namespace UnityEngine
             Cast(origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction).ToArray();
 
         // Sweeps a sphere (a ray when the radius is 0) straight up or down.
-        private static List<RaycastHit> Cast(Vector3 o, float r, Vector3 direction, float maxDistance, int layerMask,
+        private static List<RaycastHit> Cast(Vector3 origin, float radius, Vector3 direction, float maxDistance, int layerMask,
                                              QueryTriggerInteraction query)
         {
             var hits = new List<RaycastHit>();
@@ -131,25 +131,25 @@ namespace UnityEngine
                 if ((layerMask & (1 << box.gameObject.layer)) == 0) continue;
                 if (box.isTrigger && query == QueryTriggerInteraction.Ignore) continue;
                 Bounds b = box.bounds;
-                var near = new Vector3(Mathf.Clamp(o.x, b.min.x, b.max.x), Mathf.Clamp(o.y, b.min.y, b.max.y),
-                                       Mathf.Clamp(o.z, b.min.z, b.max.z));
-                float side = MathF.Sqrt((o.x - near.x) * (o.x - near.x) + (o.z - near.z) * (o.z - near.z));
-                if (side > r) continue;
-                if ((o - near).magnitude <= r)
+                var near = new Vector3(Mathf.Clamp(origin.x, b.min.x, b.max.x), Mathf.Clamp(origin.y, b.min.y, b.max.y),
+                                       Mathf.Clamp(origin.z, b.min.z, b.max.z));
+                float side = MathF.Sqrt((origin.x - near.x) * (origin.x - near.x) + (origin.z - near.z) * (origin.z - near.z));
+                if (side > radius) continue;
+                if ((origin - near).magnitude <= radius)
                 {
-                    hits.Add(new RaycastHit { point = o, normal = -direction, collider = box });
+                    hits.Add(new RaycastHit { point = origin, normal = -direction, collider = box });
                     continue;
                 }
                 float face = down ? b.max.y : b.min.y;
-                float lift = MathF.Sqrt(r * r - side * side);
-                float distance = down ? o.y - lift - face : face - lift - o.y;
+                float lift = MathF.Sqrt(radius * radius - side * side);
+                float distance = down ? origin.y - lift - face : face - lift - origin.y;
                 if (distance < 0f || distance > maxDistance) continue;
                 var point = new Vector3(near.x, face, near.z);
-                Vector3 centre = o + direction.normalized * distance;
+                Vector3 centre = origin + direction.normalized * distance;
                 hits.Add(new RaycastHit
                 {
                     point = point,
-                    normal = r > 0f ? (centre - point) / r : -direction.normalized,
+                    normal = radius > 0f ? (centre - point) / radius : -direction.normalized,
                     distance = distance,
                     collider = box,
                 });

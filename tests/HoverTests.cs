@@ -98,7 +98,7 @@ public class HoverTests
             FrameRunner.Frame();
             // Above the last 0.1 m, no faster than SettleSpeed, passed by at most one step of gravity.
             if (World.Height(hauler) > rest + 0.1f)
-                Assert.True(hauler.rb.velocity.y > -2.5f - 9.81f * Time.fixedDeltaTime - 0.01f);
+                Assert.True(hauler.rb.velocity.y > -2.5f + Physics.gravity.y * Time.fixedDeltaTime - 0.01f);
         }
         Assert.InRange(World.Height(hauler), rest - 0.05f, rest + 0.05f);
         Assert.Contains(held ? "over a death pit, so it stays floating at floor height." : "settling to the ground.", World.Log);
